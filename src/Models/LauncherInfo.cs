@@ -1,0 +1,10 @@
+namespace EpicQuestLauncher.Models
+{
+    public class LauncherInfo
+    {
+        public string? Version { get; set; }
+        public string? DownloadUrl { get; set; }
+        public long? FileSize { get; set; }
+        public string? ReleaseNotes { get; set; }
+    }
+}
