@@ -11,7 +11,7 @@ namespace EpicQuestLauncher.ViewModels
 {
     public partial class MainViewModel : ObservableObject
     {
-        private readonly ApiClient _api = new ApiClient("https://launcher.example/api");
+        private readonly ApiClient _api = new ApiClient(Environment.GetEnvironmentVariable("EPICQUEST_API") ?? Constants.ServerBase);
 
         [ObservableProperty] private string _title = "🎮 EpicQuest Launcher v2.1.0";
         [ObservableProperty] private string _serverStatus = "Checking...";

@@ -1,0 +1,8 @@
+using System.Windows;
+
+namespace EpicQuestLauncher
+{
+    public partial class App : Application
+    {
+    }
+}
