@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -15,34 +13,35 @@ namespace EpicQuestLauncher.Tests
 {
     public class StartupTests
     {
-        // Waits for a condition that the view model's own background check brings about.
-        internal static async Task Until(Func<bool> condition)
-        {
-            for (var i = 0; i < 200 && !condition(); i++)
-                await Task.Delay(50);
-            Assert.True(condition());
-        }
-
-        internal static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task StartupCheckWithServerDownIsOffline()
         {
-            Environment.SetEnvironmentVariable("EPICQUEST_API", $"http://127.0.0.1:{FreePort()}/api/");
+            using var releases = new Releases();
+            releases.Server.Close();
             var vm = new MainViewModel();
 
-            await Until(() => vm.ServerStatus != "Checking...");
+            await Releases.Until(() => vm.ServerStatus != "Checking...");
             Assert.Equal("Offline", vm.ServerStatus);
             Assert.False(vm.ServerOnline);
             Assert.Contains("Check failed", vm.ActivityLog);
             Assert.Equal("Not Installed", vm.CurrentVersion);
+        }
+
+        [Fact]
+        public async Task StartupCheckFindsReleaseAndUpdatesAnOlderInstall()
+        {
+            using var releases = new Releases();
+            releases.Game("1.0.0", null, ("data.pak", "v1"));
+
+            var fresh = await Releases.Started();
+            Assert.Equal("Online", fresh.ServerStatus);
+            Assert.Equal("Game not installed - use Check Updates to install", fresh.Status);
+
+            Directory.CreateDirectory(Releases.DefaultInstall);
+            File.WriteAllText(Path.Combine(Releases.DefaultInstall, "version.txt"), "0.9.0");
+            var older = new MainViewModel();
+            await Releases.Until(() => older.CurrentVersion == "1.0.0");
+            Assert.Equal("v1", File.ReadAllText(Path.Combine(Releases.DefaultInstall, "data.pak")));
         }
 
         [Fact]
