@@ -15,6 +15,9 @@ namespace EpicQuestLauncher.Tests
             releases.Game("1.0.0", null, ("data/old.pak", "old"), ("readme.txt", "1.0"));
             var vm = await Releases.Started();
             var game = vm.InstallPath = Path.Combine(releases.Root, "Game");
+            var letter = Path.Combine(game, "Letters", "letter.txt"); // a general folder picked as install location
+            Directory.CreateDirectory(Path.GetDirectoryName(letter)!);
+            File.WriteAllText(letter, "mine");
 
             await vm.CheckUpdatesCommand.ExecuteAsync(null);
             Assert.Equal("1.0.0", vm.CurrentVersion);
@@ -33,6 +36,7 @@ namespace EpicQuestLauncher.Tests
             Assert.False(File.Exists(Path.Combine(game, "data", "old.pak")));
             Assert.Equal("volume=3", File.ReadAllText(Path.Combine(game, "config.ini")));
             Assert.Equal("level 9", File.ReadAllText(Path.Combine(game, "data", "savegame.dat")));
+            Assert.Equal("mine", File.ReadAllText(letter));
 
             vm.InstallPath = "";
             await vm.CheckUpdatesCommand.ExecuteAsync(null);
@@ -81,22 +85,27 @@ namespace EpicQuestLauncher.Tests
         {
             var current = Environment.CurrentDirectory;
             var folder = Directory.CreateTempSubdirectory("epicquest").FullName;
+            var bat = Path.Combine(AppContext.BaseDirectory, "update_launcher.bat");
             try
             {
+                // Started from a shortcut whose working folder is not the launcher's own
                 Environment.CurrentDirectory = folder;
-                var extracted = Path.Combine(folder, "50%", "launcher");
+                var extracted = Path.Combine(folder, "50%", "Sébastien", "launcher");
 
                 // Nothing runs a .bat here: Process.Start throws once the file is written.
                 Assert.ThrowsAny<Exception>(() => UpdateInstaller.SelfUpdateFromZip(extracted));
-                var bat = File.ReadAllText(Path.Combine(folder, "update_launcher.bat"));
-                Assert.Contains($"xcopy /E /Y \"{extracted.Replace("%", "%%")}\\*\" \".\"", bat);
-                Assert.Contains("set TARGET_EXE=\"EpicQuestLauncher.exe\"", bat);
-                Assert.Contains("start \"\" %TARGET_EXE%", bat);
+                Assert.False(File.Exists(Path.Combine(folder, "update_launcher.bat")));
+                var text = File.ReadAllText(bat);
+                Assert.Contains("chcp 65001", text);
+                Assert.Contains($"xcopy /E /Y \"{extracted.Replace("%", "%%")}\\*\" \".\"", text);
+                Assert.Contains("set TARGET_EXE=\"EpicQuestLauncher.exe\"", text);
+                Assert.Contains("start \"\" %TARGET_EXE%", text);
             }
             finally
             {
                 Environment.CurrentDirectory = current;
                 Directory.Delete(folder, true);
+                File.Delete(bat);
             }
         }
     }

@@ -11,21 +11,25 @@ namespace EpicQuestLauncher.Services
     public static class UpdateInstaller
     {
         /// <summary>
-        /// Extracts the Game ZIP to the game folder, DELETING all old files first.
+        /// Extracts the Game ZIP to the game folder, DELETING the files of the previous install first.
         /// </summary>
         public static void InstallGameZip(string zipPath, string targetFolder, string versionFilePath, string version)
         {
-            if (Directory.Exists(targetFolder))
+            // The files the previous install extracted; the folder may hold the player's other files too
+            var installedFiles = Path.Combine(targetFolder, "installed_files.txt");
+            if (File.Exists(installedFiles))
             {
                 try
                 {
-                    DeleteDirectoryIgnoringFiles(targetFolder);
+                    DeleteDirectoryIgnoringFiles(targetFolder, File.ReadAllLines(installedFiles));
                 }
                 catch { /* fallback to overwrite */ }
             }
 
             Directory.CreateDirectory(targetFolder);
             ZipFile.ExtractToDirectory(zipPath, targetFolder, overwriteFiles: true);
+            using (var zip = ZipFile.OpenRead(zipPath))
+                File.WriteAllLines(installedFiles, zip.Entries.Select(e => e.FullName));
 
             File.WriteAllText(versionFilePath, version);
         }
@@ -39,12 +43,12 @@ namespace EpicQuestLauncher.Services
             "player.sav"
         };
 
-        private static void DeleteDirectoryIgnoringFiles(string path)
+        private static void DeleteDirectoryIgnoringFiles(string path, string[] installedFiles)
         {
             if (!Directory.Exists(path)) return;
 
-            // First delete all files except the ignored ones
-            foreach (var file in Directory.GetFiles(path, "*", SearchOption.AllDirectories))
+            // First delete the installed files except the ignored ones
+            foreach (var file in installedFiles.Select(f => Path.Combine(path, f)))
             {
                 var fileName = Path.GetFileName(file);
                 if (!IgnoreFiles.Contains(fileName))
@@ -58,8 +62,9 @@ namespace EpicQuestLauncher.Services
                 }
             }
 
-            // Attempt to remove empty directories (starting from the deepest folders)
+            // Attempt to remove the installed files' empty directories (starting from the deepest folders)
             var subDirs = Directory.GetDirectories(path, "*", SearchOption.AllDirectories)
+                                   .Where(d => installedFiles.Any(f => f.StartsWith(Path.GetRelativePath(path, d).Replace('\\', '/') + "/", StringComparison.OrdinalIgnoreCase)))
                                    .Reverse();
             foreach (var subDir in subDirs)
             {
@@ -96,6 +101,8 @@ namespace EpicQuestLauncher.Services
 
             var sb = new StringBuilder();
             sb.AppendLine("@echo off");
+            // Read the rest as UTF-8, so that a folder name outside ASCII stays whole
+            sb.AppendLine("chcp 65001 > nul");
             // An elevated batch file starts in the system folder; work in the launcher's folder
             sb.AppendLine("cd /d \"%~dp0\"");
             sb.AppendLine("echo Updating EpicQuest Launcher...");
@@ -126,8 +133,8 @@ namespace EpicQuestLauncher.Services
             sb.AppendLine("del \"%~f0\"");
 
             // Write the batch file
-            var batPath = Path.Combine(Environment.CurrentDirectory, "update_launcher.bat");
-            File.WriteAllText(batPath, sb.ToString(), Encoding.ASCII);
+            var batPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "update_launcher.bat");
+            File.WriteAllText(batPath, sb.ToString(), new UTF8Encoding(false));
 
             // Start the batch file and exit the launcher
             Process.Start(new ProcessStartInfo

@@ -263,12 +263,13 @@ namespace EpicQuestLauncher.ViewModels
             }
 
             IsBusy = true;
+            var tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "temp_update");
 
             try
             {
                 // Create temp directory
-                Directory.CreateDirectory("temp_update");
-                var tempZip = Path.Combine("temp_update", $"update_{info.Version}.zip");
+                Directory.CreateDirectory(tempDir);
+                var tempZip = Path.Combine(tempDir, $"update_{info.Version}.zip");
 
                 // Download with progress
                 var progress = new Progress<(long bytesRead, long? total)>(v =>
@@ -296,7 +297,7 @@ namespace EpicQuestLauncher.ViewModels
                 UpdateInstaller.InstallGameZip(tempZip, _installPath, versionFile, info.Version);
 
                 // Cleanup
-                UpdateInstaller.CleanupFolder("temp_update");
+                UpdateInstaller.CleanupFolder(tempDir);
 
                 Status = "Update completed successfully!";
                 Log($"Successfully updated to version {info.Version}");
@@ -307,7 +308,7 @@ namespace EpicQuestLauncher.ViewModels
             catch (Exception ex)
             {
                 Log($"Update failed: {ex.Message}");
-                UpdateInstaller.CleanupFolder("temp_update");
+                UpdateInstaller.CleanupFolder(tempDir);
             }
             finally
             {
