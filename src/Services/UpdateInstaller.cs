@@ -16,12 +16,12 @@ namespace EpicQuestLauncher.Services
         public static void InstallGameZip(string zipPath, string targetFolder, string versionFilePath, string version)
         {
             // The files the previous install extracted; the folder may hold the player's other files too
-            var installedFiles = Path.Combine(targetFolder, "installed_files.txt");
-            if (File.Exists(installedFiles))
+            var installedList = Path.Combine(targetFolder, "installed_files.txt");
+            if (File.Exists(installedList))
             {
                 try
                 {
-                    DeleteDirectoryIgnoringFiles(targetFolder, File.ReadAllLines(installedFiles));
+                    DeleteDirectoryIgnoringFiles(targetFolder, File.ReadAllLines(installedList));
                 }
                 catch { /* fallback to overwrite */ }
             }
@@ -29,7 +29,7 @@ namespace EpicQuestLauncher.Services
             Directory.CreateDirectory(targetFolder);
             ZipFile.ExtractToDirectory(zipPath, targetFolder, overwriteFiles: true);
             using (var zip = ZipFile.OpenRead(zipPath))
-                File.WriteAllLines(installedFiles, zip.Entries.Select(e => e.FullName));
+                File.WriteAllLines(installedList, zip.Entries.Select(e => e.FullName));
 
             File.WriteAllText(versionFilePath, version);
         }
@@ -64,7 +64,11 @@ namespace EpicQuestLauncher.Services
 
             // Attempt to remove the installed files' empty directories (starting from the deepest folders)
             var subDirs = Directory.GetDirectories(path, "*", SearchOption.AllDirectories)
-                                   .Where(d => installedFiles.Any(f => f.StartsWith(Path.GetRelativePath(path, d).Replace('\\', '/') + "/", StringComparison.OrdinalIgnoreCase)))
+                                   .Where(d =>
+                                   {
+                                       var dir = Path.GetRelativePath(path, d).Replace('\\', '/') + "/";
+                                       return installedFiles.Any(f => f.StartsWith(dir, StringComparison.OrdinalIgnoreCase));
+                                   })
                                    .Reverse();
             foreach (var subDir in subDirs)
             {
