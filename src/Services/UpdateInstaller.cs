@@ -113,7 +113,7 @@ namespace EpicQuestLauncher.Services
             sb.AppendLine("timeout /t 2 /nobreak > nul");
 
             // Set the launcher EXE name
-            sb.AppendLine("set TARGET_EXE=\"EpicQuestLauncher.exe\"");
+            sb.AppendLine($"set TARGET_EXE=\"{Constants.LauncherExe}\"");
 
             // Backup current launcher (optional, ignore errors)
             sb.AppendLine("echo Backing up current launcher...");
@@ -126,7 +126,7 @@ namespace EpicQuestLauncher.Services
             sb.AppendLine($"xcopy /E /Y \"{safeExtractFolder}\\*\" \".\" > nul");
 
             // Delete the temp update folder
-            sb.AppendLine($"rmdir /s /q \"temp_update\" > nul");
+            sb.AppendLine($"rmdir /s /q \"{Constants.TempFolder}\" > nul");
 
             // Restart the launcher
             sb.AppendLine("echo Starting new launcher...");

@@ -13,7 +13,7 @@ namespace EpicQuestLauncher.ViewModels
     {
         private readonly ApiClient _api = new ApiClient(Environment.GetEnvironmentVariable("EPICQUEST_API") ?? Constants.ServerBase);
 
-        [ObservableProperty] private string _title = "🎮 EpicQuest Launcher v2.1.0";
+        [ObservableProperty] private string _title = $"🎮 EpicQuest Launcher v{Constants.LauncherVersion}";
         [ObservableProperty] private string _serverStatus = "Checking...";
         [ObservableProperty] private string _status = "Ready";
         [ObservableProperty] private string _currentVersion = "Unknown";
@@ -28,7 +28,7 @@ namespace EpicQuestLauncher.ViewModels
         public MainViewModel()
         {
             // Set default install path
-            _installPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Game");
+            _installPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Constants.GameFolder);
 
             // Initialize current version
             _currentVersion = GetInstalledVersion();
@@ -41,7 +41,7 @@ namespace EpicQuestLauncher.ViewModels
         {
             try
             {
-                var versionFile = Path.Combine(_installPath, "version.txt");
+                var versionFile = Path.Combine(_installPath, Constants.VersionFile);
                 return File.Exists(versionFile) ? File.ReadAllText(versionFile).Trim() : "Not Installed";
             }
             catch
@@ -210,9 +210,9 @@ namespace EpicQuestLauncher.ViewModels
                     return;
                 }
 
-                if (!string.Equals("2.1.0", info.Version, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(Constants.LauncherVersion, info.Version, StringComparison.OrdinalIgnoreCase))
                 {
-                    Log($"Launcher update available: 2.1.0 → {info.Version}");
+                    Log($"Launcher update available: {Constants.LauncherVersion} → {info.Version}");
                     if (!silent)
                     {
                         Status = "Updating launcher...";
@@ -263,7 +263,7 @@ namespace EpicQuestLauncher.ViewModels
             }
 
             IsBusy = true;
-            var tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "temp_update");
+            var tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Constants.TempFolder);
 
             try
             {
@@ -293,7 +293,7 @@ namespace EpicQuestLauncher.ViewModels
                 Status = "Installing update...";
 
                 // Install the update
-                var versionFile = Path.Combine(_installPath, "version.txt");
+                var versionFile = Path.Combine(_installPath, Constants.VersionFile);
                 UpdateInstaller.InstallGameZip(tempZip, _installPath, versionFile, info.Version);
 
                 // Cleanup
@@ -329,7 +329,7 @@ namespace EpicQuestLauncher.ViewModels
             IsBusy = true;
             try
             {
-                var tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "temp_update");
+                var tempDir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Constants.TempFolder);
                 Directory.CreateDirectory(tempDir);
                 var tempZip = Path.Combine(tempDir, "launcher_update.zip");
                 var extractFolder = Path.Combine(tempDir, "launcher");
@@ -380,7 +380,7 @@ namespace EpicQuestLauncher.ViewModels
         {
             try
             {
-                var exePath = Path.Combine(_installPath, "EpicQuestClient.exe");
+                var exePath = Path.Combine(_installPath, Constants.GameExe);
                 if (!File.Exists(exePath))
                 {
                     Log("Game executable not found - try checking for updates.");
