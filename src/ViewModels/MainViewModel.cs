@@ -280,7 +280,7 @@ namespace EpicQuestLauncher.ViewModels
                         : 0;
 
                     var mb = read / 1048576.0;
-                    var totalMb = total.HasValue && total.Value > 0 ? (double)total.Value / 1048576.0 : 0;
+                    var totalMb = total.HasValue && total.Value > 0 ? total.Value / 1048576.0 : 0;
                     ProgressText = total.HasValue && total.Value > 0
                         ? $"Downloaded: {mb:F1} MB / {totalMb:F1} MB ({Progress:F1}%)"
                         : $"Downloaded: {mb:F1} MB";
@@ -336,13 +336,13 @@ namespace EpicQuestLauncher.ViewModels
 
                 var progress = new Progress<(long bytesRead, long? total)>(v =>
                 {
-                    var (bytesReadLocal, total) = v;
+                    var (read, total) = v;
                     Progress = total.HasValue && total.Value > 0
-                        ? (double)bytesReadLocal / total.Value * 100
+                        ? (double)read / total.Value * 100
                         : 0;
 
-                    var mb = bytesReadLocal / 1048576.0;
-                    var totalMb = total.HasValue && total.Value > 0 ? (double)total.Value / 1048576.0 : 0;
+                    var mb = read / 1048576.0;
+                    var totalMb = total.HasValue && total.Value > 0 ? total.Value / 1048576.0 : 0;
                     ProgressText = total.HasValue && total.Value > 0
                         ? $"Launcher: {mb:F1} / {totalMb:F1} MB ({Progress:F1}%)"
                         : $"Launcher: {mb:F1} MB";
