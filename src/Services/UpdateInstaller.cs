@@ -27,9 +27,11 @@ namespace EpicQuestLauncher.Services
             }
 
             Directory.CreateDirectory(targetFolder);
-            ZipFile.ExtractToDirectory(zipPath, targetFolder, overwriteFiles: true);
             using (var zip = ZipFile.OpenRead(zipPath))
+            {
+                zip.ExtractToDirectory(targetFolder, overwriteFiles: true);
                 File.WriteAllLines(installedList, zip.Entries.Select(e => e.FullName));
+            }
 
             File.WriteAllText(versionFilePath, version);
         }
